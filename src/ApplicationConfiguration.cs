@@ -15,6 +15,8 @@ internal static class ApplicationConfiguration
         Application.SetCompatibleTextRenderingDefault(false);
 
         // システムのDPIに合わせて高解像度対応する。
+#if NET5_0_OR_GREATER
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }

@@ -12,6 +12,7 @@ using Windows.Devices.Enumeration;
 using Windows.Storage.Streams;
 using InTheHand.Net;
 using InTheHand.Net.Sockets;
+using Timer = System.Threading.Timer;
 
 namespace BluetoothConnect
 {
