@@ -106,6 +106,15 @@ public partial class MainForm : Form
         try
         {
             await _monitor.LoadDeviceCacheAsync(DeviceCacheFilePath);
+        }
+        catch (Exception ex)
+        {
+            // 読めないキャッシュは使わずに監視を始める(終了時に保存し直す)
+            OutLogFile("デバイスキャッシュを読み込めませんでした。\r\n" + ex.ToString(), true);
+        }
+
+        try
+        {
             _monitor.StartMonitoring();
             OutLogFile("Bluetooth機器の監視を開始しました。", false);
         }

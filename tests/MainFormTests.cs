@@ -59,6 +59,21 @@ public class MainFormTests
     }
 
     [Fact]
+    public void UnreadableDeviceCacheIsLoggedAndMonitoringStillStarts()
+    {
+        using var files = new TestFiles();
+        files.WriteDevices(true, Device("Headphones", "0A:1B:2C:3D:4E:5F", connected: true));
+        var folder = Directory.CreateDirectory(Path.Combine(files.Folder, "BluetoothConnect")).FullName;
+        File.WriteAllText(Path.Combine(folder, "DeviceCache.json"), "{壊れたキャッシュ");
+        using var form = new MainForm();
+
+        form.Show();
+
+        WaitUntil(() => HoverList(form) == "Headphones: 接続中");
+        Assert.Contains("[ERROR] デバイスキャッシュを読み込めませんでした。", File.ReadAllText(Path.Combine(folder, "BluetoothConnect.log")));
+    }
+
+    [Fact]
     public void OutLogFileAppendsTimestampedLineMarkedAsError()
     {
         using var files = new TestFiles();
