@@ -18,7 +18,8 @@ public class AboutTests
 
     private static void ClickOfficialLink()
     {
-        using var about = new About(new MainForm());
+        using var main = new MainForm();
+        using var about = new About(main);
         TestFiles.CallPrivate(about, "OfficialWebLinkLabel_LinkClicked", about, null);
     }
 
