@@ -66,6 +66,9 @@ public class MainFormTests
         var folder = Directory.CreateDirectory(Path.Combine(files.Folder, "BluetoothConnect")).FullName;
         File.WriteAllText(Path.Combine(folder, "DeviceCache.json"), "{壊れたキャッシュ");
         using var form = new MainForm();
+        // Monoの同期コンテキストは最初にコントロールを作ったスレッド(別のテストのスレッド)に送るため、
+        // 読み込み失敗後の続きはスレッドプールで動かす
+        SynchronizationContext.SetSynchronizationContext(null);
 
         form.Show();
 
