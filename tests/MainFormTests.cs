@@ -76,6 +76,57 @@ public class MainFormTests
         Assert.Contains("[ERROR] デバイスキャッシュを読み込めませんでした。", File.ReadAllText(Path.Combine(folder, "BluetoothConnect.log")));
     }
 
+    /// <summary>
+    /// 「終了」メニューを選び、開いた確認ダイアログのボタンを押す。ダイアログが開いて答えたかを返す
+    /// </summary>
+    private static bool ChooseExit(MainForm form, string answer)
+    {
+        var answered = false;
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (sender, e) =>
+        {
+            var button = Application.OpenForms.OfType<MsgDialog>().FirstOrDefault()?
+                .Controls.OfType<Button>().Single(candidate => candidate.Visible && candidate.Text == answer);
+            button?.PerformClick();
+            answered |= button is not null;
+        };
+        timer.Start();
+        // Monoの同期コンテキストは最初にコントロールを作ったスレッド(別のテストのスレッド)に送るため、
+        // ダイアログを作っても入れ直させず、保存後の続きはスレッドプールで動かす
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(null);
+        try
+        {
+            CallPrivate(form, "ExitMenuItem_Click", null, EventArgs.Empty);
+        }
+        finally
+        {
+            WindowsFormsSynchronizationContext.AutoInstall = true;
+        }
+
+        return answered;
+    }
+
+    [Fact]
+    public void ExitAsksFirstThenSavesDeviceCacheAndLogsIt()
+    {
+        using var files = new TestFiles();
+        files.WriteDevices(true, Device("Headphones", "0A:1B:2C:3D:4E:5F", connected: true));
+        var folder = Path.Combine(files.Folder, "BluetoothConnect");
+        using var form = new MainForm();
+        form.Show();
+        WaitUntil(() => HoverList(form) == "Headphones: 接続中");
+
+        Assert.True(ChooseExit(form, "いいえ"));
+        Assert.False(File.Exists(Path.Combine(folder, "DeviceCache.json")));
+
+        Assert.True(ChooseExit(form, "はい"));
+        // ログの書き込み中に読まないよう、最後のApplication.Exitでフォームが閉じるまで待つ
+        WaitUntil(() => form.IsDisposed);
+        Assert.Contains("[INFO] BluetoothConnectを終了しました。", File.ReadAllText(Path.Combine(folder, "BluetoothConnect.log")));
+        Assert.Contains("Headphones", File.ReadAllText(Path.Combine(folder, "DeviceCache.json")));
+    }
+
     [Fact]
     public void OutLogFileAppendsTimestampedLineMarkedAsError()
     {
