@@ -265,8 +265,8 @@ namespace BluetoothConnect
         }
 
         /// <summary>
-        /// A blank path writes nothing. Only the list of references is taken under the lock; the
-        /// device objects themselves are serialized later on a worker thread.
+        /// A blank path writes nothing. Deep copies of the devices are taken under the lock and
+        /// serialized later on a worker thread, so updates made meanwhile do not reach the file.
         /// </summary>
         public Task SaveAsync(string filePath)
         {
@@ -275,7 +275,7 @@ namespace BluetoothConnect
             List<BluetoothDeviceInfo> devices;
             lock (this._lockObject)
             {
-                devices = this._deviceCache.Values.ToList();
+                devices = this._deviceCache.Values.Select(device => device.CreateDeepCopy()).ToList();
             }
 
             return Task.Run(() =>
