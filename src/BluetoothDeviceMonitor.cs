@@ -1459,7 +1459,8 @@ namespace BluetoothConnect
             // | batteryRawが0-1の場合は割合(%) |
             // |------------------|--------------|
             // | 0.85             | 85           |
-            if (batteryRaw > 0 && batteryRaw <= 1)
+            // Integer values are already percentages, so an int 1 stays 1%.
+            if (rawValue is double or float && batteryRaw > 0 && batteryRaw <= 1)
             {
                 batteryRaw *= 100;
             }
