@@ -1759,6 +1759,7 @@ namespace BluetoothConnect
         private async Task<bool> UpdateBatteryInformationAsync(BluetoothDeviceInfo deviceInfo, CancellationToken cancellationToken)
         {
             BluetoothLEDevice? bleDevice = null;
+            GattDeviceServicesResult? serviceResult = null;
             try
             {
                 // OSが提供するバッテリープロパティを優先して取得し、
@@ -1786,7 +1787,7 @@ namespace BluetoothConnect
                 }
 
                 // Battery Serviceを指定して取得し、取得できない場合は全サービスを対象に再試行する
-                var serviceResult = await bleDevice
+                serviceResult = await bleDevice
                     .GetGattServicesForUuidAsync(GattServiceUuids.Battery, BluetoothCacheMode.Uncached)
                     .AsTask(cancellationToken);
 
@@ -1880,6 +1881,16 @@ namespace BluetoothConnect
             }
             finally
             {
+                // Services the loop did not reach, after a result or a cancellation, are disposed
+                // here; disposing a visited service again does no harm.
+                if (serviceResult != null)
+                {
+                    foreach (var service in serviceResult.Services)
+                    {
+                        service.Dispose();
+                    }
+                }
+
                 if (bleDevice != null)
                 {
                     LogDebug($"BluetoothLEDevice破棄 Device={deviceInfo.DeviceName}");
