@@ -272,11 +272,7 @@ namespace BluetoothConnect
         {
             if (string.IsNullOrWhiteSpace(filePath)) return Task.CompletedTask;
 
-            List<BluetoothDeviceInfo> devices;
-            lock (this._lockObject)
-            {
-                devices = this._deviceCache.Values.Select(device => device.CreateDeepCopy()).ToList();
-            }
+            List<BluetoothDeviceInfo> devices = GetAllDevicesSnapshot();
 
             return Task.Run(() =>
             {
