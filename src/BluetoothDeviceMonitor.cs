@@ -753,11 +753,10 @@ namespace BluetoothConnect
 
             foreach (var device in devices)
             {
-                // Holds the raw address property text, not yet normalized.
-                var normalizedAddress = TryGetDeviceAddress(device);
+                var rawAddress = TryGetDeviceAddress(device);
 
                 // アドレスが取れない場合は、Id で再接続検出を行う
-                if (string.IsNullOrWhiteSpace(normalizedAddress))
+                if (string.IsNullOrWhiteSpace(rawAddress))
                 {
                     // Without an address, a device can only be matched to an entry already cached
                     // under its DeviceInformationId. Unmatched address-less endpoints are skipped
@@ -813,12 +812,12 @@ namespace BluetoothConnect
                 }
 
                 // Returns empty when the text has no hex digits, and such endpoints are skipped.
-                var addressNormalized = NormalizeMacAddress(normalizedAddress);
-                if (string.IsNullOrEmpty(addressNormalized))
+                var normalizedAddress = NormalizeMacAddress(rawAddress);
+                if (string.IsNullOrEmpty(normalizedAddress))
                 {
                     continue;
                 }
-                var deviceId = BuildDeviceId(addressNormalized);
+                var deviceId = BuildDeviceId(normalizedAddress);
                 foundDeviceIds.Add(deviceId);
 
                 // 既存デバイスは情報更新、なければ新規作成する
@@ -832,7 +831,7 @@ namespace BluetoothConnect
                 var wasConnectedBeforeUpdate = existingDevice?.IsConnected ?? false;
                 var isInitialDiscovery = existingDevice == null;
 
-                var connectedStatePresent = UpdateDeviceInfoFromDeviceInformationCore(deviceInfo, device, addressNormalized, normalizedAddress);
+                var connectedStatePresent = UpdateDeviceInfoFromDeviceInformationCore(deviceInfo, device, normalizedAddress, rawAddress);
                 // With no IsConnected property, the previous state is kept; for a new device that
                 // is not connected.
                 var resolvedConnectedState = connectedStatePresent ?? wasConnectedBeforeUpdate;
