@@ -763,45 +763,45 @@ namespace BluetoothConnect
                     // and never added to the cache, and emitInitialEvents plays no part on this
                     // path.
                     if (!string.IsNullOrWhiteSpace(device.Id)
-                        && cachedById.TryGetValue(device.Id, out var comAudioDevice)
-                        && comAudioDevice != null)
+                        && cachedById.TryGetValue(device.Id, out var idMatchedDevice)
+                        && idMatchedDevice != null)
                     {
                         // Marked as found so the final pass does not count it as missing.
-                        foundDeviceIds.Add(comAudioDevice.DeviceId);
+                        foundDeviceIds.Add(idMatchedDevice.DeviceId);
 
                         // Passing nulls keeps the cached address fields unchanged.
-                        var comAudioStatePresent = UpdateDeviceInfoFromDeviceInformationCore(comAudioDevice, device, normalizedAddress: null, rawAddress: null);
-                        var comAudioWasConnected = comAudioDevice.IsConnected;
+                        var idMatchedStatePresent = UpdateDeviceInfoFromDeviceInformationCore(idMatchedDevice, device, normalizedAddress: null, rawAddress: null);
+                        var idMatchedWasConnected = idMatchedDevice.IsConnected;
 
                         // 状態変更が取れる場合のみ適用（接続検出は即時、切断検出はデバウンス）
-                        if (comAudioStatePresent.HasValue)
+                        if (idMatchedStatePresent.HasValue)
                         {
                             // A missing IsConnected property changes nothing on this path. Connect
                             // is applied at once; disconnect goes through the same debounce as the
                             // address path.
-                            if (comAudioStatePresent.Value)
+                            if (idMatchedStatePresent.Value)
                             {
-                                ResetPendingDisconnect(comAudioDevice.DeviceId);
-                                comAudioDevice.IsConnected = true;
-                                _deviceCache.AddOrUpdateDevice(comAudioDevice);
+                                ResetPendingDisconnect(idMatchedDevice.DeviceId);
+                                idMatchedDevice.IsConnected = true;
+                                _deviceCache.AddOrUpdateDevice(idMatchedDevice);
 
                                 // 前回未接続の場合のみ接続イベントを発火（初期化中は除く）
-                                if (!comAudioWasConnected && !_isInitializing)
+                                if (!idMatchedWasConnected && !_isInitializing)
                                 {
-                                    DeviceConnected?.Invoke(this, new BluetoothDeviceEventArgs(comAudioDevice));
+                                    DeviceConnected?.Invoke(this, new BluetoothDeviceEventArgs(idMatchedDevice));
                                 }
                             }
-                            else if (comAudioWasConnected)
+                            else if (idMatchedWasConnected)
                             {
-                                if (TryConfirmDisconnect(comAudioDevice.DeviceId))
+                                if (TryConfirmDisconnect(idMatchedDevice.DeviceId))
                                 {
-                                    comAudioDevice.UpdateConnectionState(false);
-                                    _deviceCache.AddOrUpdateDevice(comAudioDevice);
+                                    idMatchedDevice.UpdateConnectionState(false);
+                                    _deviceCache.AddOrUpdateDevice(idMatchedDevice);
 
-                                    LogDebug($"切断検出(WinRT:Id経由): {comAudioDevice.DeviceName}");
+                                    LogDebug($"切断検出(WinRT:Id経由): {idMatchedDevice.DeviceName}");
                                     if (!_isInitializing)
                                     {
-                                        DeviceDisconnected?.Invoke(this, new BluetoothDeviceEventArgs(comAudioDevice));
+                                        DeviceDisconnected?.Invoke(this, new BluetoothDeviceEventArgs(idMatchedDevice));
                                     }
                                 }
                             }
