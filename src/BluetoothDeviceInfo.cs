@@ -167,7 +167,7 @@ namespace BluetoothConnect
             }
 
             // 新しいインスタンスを作成
-            BluetoothDeviceInfo copy = new BluetoothDeviceInfo
+            return new BluetoothDeviceInfo
             {
                 DeviceName = this.DeviceName,
                 DeviceAddress = this.DeviceAddress,
@@ -188,8 +188,6 @@ namespace BluetoothConnect
 
                 ServiceUuids = serviceUuidsCopy
             };
-
-            return copy;
         }
 
         /// <summary>

@@ -449,7 +449,7 @@ namespace BluetoothConnect
                 // Start cancels them.
                 _batteryFetchCancellation = new CancellationTokenSource();
 
-                var initializationTimerTask = Task.Run(async () =>
+                Task.Run(async () =>
                 {
                     try
                     {
@@ -1107,8 +1107,7 @@ namespace BluetoothConnect
 
             // Null when the property is absent or not a bool. Callers treat null as no
             // information, not as disconnected.
-            var isConnectedProperty = GetBooleanProperty(sourceDevice.Properties, "System.Devices.Aep.IsConnected");
-            return isConnectedProperty;
+            return GetBooleanProperty(sourceDevice.Properties, "System.Devices.Aep.IsConnected");
         }
 
         /// <summary>
@@ -1225,7 +1224,7 @@ namespace BluetoothConnect
         private void UpdateDeviceInfoFromDeviceInformation(BluetoothDeviceInfo targetDevice, DeviceInformation sourceDevice, string normalizedAddress, string rawAddress)
         {
             var connectedStatePresent = UpdateDeviceInfoFromDeviceInformationCore(targetDevice, sourceDevice, normalizedAddress, rawAddress);
-            var isConnected = connectedStatePresent.HasValue ? connectedStatePresent.Value : targetDevice.IsConnected;
+            var isConnected = connectedStatePresent ?? targetDevice.IsConnected;
 
             targetDevice.UpdateConnectionState(isConnected);
         }
@@ -1516,12 +1515,11 @@ namespace BluetoothConnect
                     // expires first wins.
                     timeoutCancellation.CancelAfter(_batteryQueryTimeout);
 
-                    var createTask = DeviceInformation.CreateFromIdAsync(
+                    var info = await DeviceInformation.CreateFromIdAsync(
                         deviceInfo.DeviceInformationId!,
                         new[] { propertyName },
                         DeviceInformationKind.AssociationEndpoint).AsTask(timeoutCancellation.Token);
 
-                    var info = await createTask;
                     var battery = GetBatteryLevelFromProperties(info.Properties, propertyName);
                     if (battery.HasValue)
                     {
@@ -1565,9 +1563,7 @@ namespace BluetoothConnect
         /// <returns>大分類のデバイス種別</returns>
         private BluetoothDeviceType DetermineDeviceType(InTheHand.Net.Sockets.BluetoothDeviceInfo sourceDevice)
         {
-            var deviceType = BluetoothDeviceType.Unknown;
-
-            return deviceType;
+            return BluetoothDeviceType.Unknown;
         }
 
         /// <summary>
@@ -1590,8 +1586,7 @@ namespace BluetoothConnect
         {
             try
             {
-                var numericAddress = address.ToUInt64();
-                return numericAddress;
+                return address.ToUInt64();
             }
             catch (Exception ex)
             {
@@ -1733,8 +1728,7 @@ namespace BluetoothConnect
 
             try
             {
-                var updateTask = UpdateBatteryInformationAsync(deviceInfo, timeoutCancellation.Token);
-                return await updateTask;
+                return await UpdateBatteryInformationAsync(deviceInfo, timeoutCancellation.Token);
             }
             catch (OperationCanceledException)
             {
